@@ -22,10 +22,9 @@ namespace PELDEBEX.Client.Phone.SIP
         #endregion
 
         /// <summary>
-        /// Static, so the name set by the most recently built device is the one every instance
-        /// reports.
+        /// The name that this device was built with.
         /// </summary>
-        static string m_sipDeviceName;
+        string m_sipDeviceName;
 
         DeviceStatus m_deviceStatus;
 
@@ -46,7 +45,6 @@ namespace PELDEBEX.Client.Phone.SIP
         /// <param name="deviceName">sip device name</param>
         public SIPDevice(string deviceName, SIPManager sipManager)
         {
-            // This overwrites the shared static name for all instances.
             m_sipDeviceName = deviceName;
             m_sipManager = sipManager;
         }
@@ -427,15 +425,15 @@ namespace PELDEBEX.Client.Phone.SIP
         }
 
         /// <summary>
-        /// The value returned here is the mic level, and _getSendLevel returns the speaker level.
-        /// Note the order of the out parameters: mic first, then speaker.
+        /// Receive is the speaker's level and send the mic's. Note the order of the out parameters:
+        /// mic first, then speaker.
         /// </summary>
         protected override int _getReceiveLevel()
         {
             int speakerSignalLevel;
             int micSignalLevel;
             m_sipManager.GetSignalLevel(out micSignalLevel, out speakerSignalLevel);
-            return micSignalLevel;
+            return speakerSignalLevel;
         }
 
         protected override int _getSendLevel()
@@ -443,7 +441,7 @@ namespace PELDEBEX.Client.Phone.SIP
             int speakerSignalLevel;
             int micSignalLevel;
             m_sipManager.GetSignalLevel(out micSignalLevel, out speakerSignalLevel);
-            return speakerSignalLevel;
+            return micSignalLevel;
         }
 
         protected override void _setMicGainLevel(float level)
