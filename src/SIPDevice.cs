@@ -165,6 +165,21 @@ namespace PELDEBEX.Client.Phone.SIP
             }
 
 
+            // Drops the handlers that an earlier init left, so a repeated init does not raise each
+            // event twice.
+            m_sipManager.OnRegisterState -= m_sipManager_OnRegisterState;
+            m_sipManager.OnCallBegin -= m_sipManager_OnCallBegin;
+            m_sipManager.OnCallBusy -= m_sipManager_OnCallBusy;
+            m_sipManager.OnCallConferenced -= m_sipManager_OnCallConferenced;
+            m_sipManager.OnCallConnected -= m_sipManager_OnCallConnected;
+            m_sipManager.OnCallDialtone -= m_sipManager_OnCallDialtone;
+            m_sipManager.OnCallDisconnected -= m_sipManager_OnCallDisconnected;
+            m_sipManager.OnCallEnd -= m_sipManager_OnCallEnd;
+            m_sipManager.OnCallerId -= m_sipManager_OnCallerId;
+            m_sipManager.OnCallHold -= m_sipManager_OnCallHold;
+            m_sipManager.OnCallOffering -= m_sipManager_OnCallOffering;
+            m_sipManager.OnCallRingBack -= m_sipManager_OnCallRingBack;
+
             //set event handlers
             m_sipManager.OnRegisterState += new SIPManager.RegisterStateDlg(m_sipManager_OnRegisterState);
 

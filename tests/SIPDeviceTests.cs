@@ -93,6 +93,9 @@ namespace PELDEBEX.Client.Phone.SIP.Tests
             Assert.Equal(DeviceStatus.Register_Error, device.DeviceStatus);
 
             device.InitDevice(account());
+            m_events.Clear();
+            m_server.Ring("alice", "777", "Carol");
+            Assert.Equal(new[] { "offering 1", "caller 1 777 Carol False" }, m_events);
             Assert.Throws<SIPInvalidOperationException>(() => device.InitDevice(account()));
             Assert.Equal(DeviceStatus.Register_Error, device.DeviceStatus);
         }
