@@ -210,27 +210,27 @@ namespace PELDEBEX.Client.Phone.SIP
             else if (ret == 70004 || ret == 404)
             {
                 m_deviceStatus = DeviceStatus.Register_Error;
-                string error = logError("Failed to register sip server, Invalid argument!");
+                logError("Failed to register sip server, Invalid argument!");
                 // The logged text is not passed on; the exception carries only its message key.
                 throw new SIPInvalidArgumentException();
             }
             else if (ret == 70013)
             {
                 m_deviceStatus = DeviceStatus.Register_Error;
-                string error = logError("Failed to register sip server, Invalid operation!");
+                logError("Failed to register sip server, Invalid operation!");
                 throw new SIPInvalidOperationException();
             }
             else if (ret == 502)
             {
                 m_deviceStatus = DeviceStatus.Register_Error;
-                string error = logError("Failed to register sip server, Bad Gateway!");
+                logError("Failed to register sip server, Bad Gateway!");
                 throw new SIPBadGatewayException();
             }
             else if (ret == 403)
             {
                 // A 403 from the server is raised as a bad password.
                 m_deviceStatus = DeviceStatus.Register_Error;
-                string error = logError("Failed to register sip server, Forbidden!");
+                logError("Failed to register sip server, Forbidden!");
                 throw new SIPBadPasswordException();
             }
             else
