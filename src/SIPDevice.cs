@@ -309,9 +309,7 @@ namespace PELDEBEX.Client.Phone.SIP
         {
             if (m_sipConfig != null && m_sipConfig.UserAccount != null)
             {
-                Line line = new Line(0, m_sipConfig.UserAccount);
-
-                return line;
+                return new Line(0, m_sipConfig.UserAccount);
             }
 
             return null;
